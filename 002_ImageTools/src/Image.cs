@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows;
-using OpenCvSharp.CPlusPlus;
 using OpenCvSharp;
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -22,13 +21,13 @@ namespace ImageTools
     {
         #region Fields
 
-        public OpenCvSharp.CPlusPlus.Mat            cvMat;
+        public OpenCvSharp.Mat            cvMat;
         /// <summary>
         /// Byte mask of 0 and 1 values, sized like cvMat. Pixel reads, display and saving multiply
         /// by it, so 0 hides a pixel. Images built from another Image share this object rather than
         /// cloning it.
         /// </summary>
-        public OpenCvSharp.CPlusPlus.Mat            cvNoiseMask;
+        public OpenCvSharp.Mat            cvNoiseMask;
         public string                               Name;
         private ImageType                           eImageType;
         public DisplayType                          eDisplayType;
@@ -342,13 +341,13 @@ namespace ImageTools
 
         public Image()
         {
-            cvMat = new OpenCvSharp.CPlusPlus.Mat();
+            cvMat = new OpenCvSharp.Mat();
             InitNewImage();
         }
         
         public Image(int cols, int rows, MatType type)
         {
-            cvMat = new OpenCvSharp.CPlusPlus.Mat(rows, cols, type);
+            cvMat = new OpenCvSharp.Mat(rows, cols, type);
             InitNewImage();
         }
 
@@ -370,7 +369,7 @@ namespace ImageTools
             }
             else
             {
-                cvMat = new OpenCvSharp.CPlusPlus.Mat();
+                cvMat = new OpenCvSharp.Mat();
                 image.cvMat.ConvertTo(cvMat, type);
             }
             InitFromImage(image);
@@ -385,7 +384,7 @@ namespace ImageTools
         /// </summary>
         public Image(string sName, IntPtr imageBuffer, int cols, int rows, uint sampleBitCount, uint maxSampleValue, double dPhi, ImageOrientation orientation = ImageOrientation.Up)
         {
-            cvMat = new OpenCvSharp.CPlusPlus.Mat(rows, cols, MatType.CV_16UC1);
+            cvMat = new OpenCvSharp.Mat(rows, cols, MatType.CV_16UC1);
             InitNewImage();
             // Two bytes per ushort sample. The newly created Mat is continuous, so one block copy
             // fills it.
@@ -476,13 +475,13 @@ namespace ImageTools
             do
             {
                 // The whole image is counted here, without the noise mask.
-                OpenCvSharp.CPlusPlus.Mat mHist = CalcHistogram(nHistogramSize, dMin, dMax, false);
+                OpenCvSharp.Mat mHist = CalcHistogram(nHistogramSize, dMin, dMax, false);
                 if (mHist == null) break;
 
                 double dStep = (dMax - dMin) / (double)nHistogramSize;
                 double dMinOld = dMin;
 
-                OpenCvSharp.CPlusPlus.Mat mIndex = mHist.SortIdx(SortFlag.Descending | SortFlag.EveryColumn);
+                OpenCvSharp.Mat mIndex = mHist.SortIdx(SortFlags.Descending | SortFlags.EveryColumn);
 
                 long nSum = 0;
                 dMin = double.MaxValue;
@@ -589,9 +588,9 @@ namespace ImageTools
         /// Maps plot coordinates to pixels with y growing upward. With 700 pixels and a range of
         /// -0.2..1.2, x = 0.5 maps to 350.
         /// </summary>
-        private OpenCvSharp.CPlusPlus.Point Real2Mat(OpenCvSharp.CPlusPlus.Mat img, double dXmin, double dXmax, double dYmin, double dYmax, double dX, double dY)
+        private OpenCvSharp.Point Real2Mat(OpenCvSharp.Mat img, double dXmin, double dXmax, double dYmin, double dYmax, double dX, double dY)
         {
-            OpenCvSharp.CPlusPlus.Point p = new OpenCvSharp.CPlusPlus.Point(
+            OpenCvSharp.Point p = new OpenCvSharp.Point(
                 (dX - dXmin) * (img.Rows) / (dXmax - dXmin),
                 (img.Cols) - (dY - dYmin) * (img.Cols) / (dYmax - dYmin));
             return p;
@@ -604,7 +603,7 @@ namespace ImageTools
         /// </summary>
         public BitmapSource ToBitmapSource(ImageOrientation orientation)
         {
-            OpenCvSharp.CPlusPlus.Mat cvDisplayMat;
+            OpenCvSharp.Mat cvDisplayMat;
 
             BitmapPalette    pal;
             int nColors = 254;
@@ -619,8 +618,8 @@ namespace ImageTools
                 nColors = 256;
             }
 
-            cvDisplayMat = (OpenCvSharp.CPlusPlus.Mat)((cvMat - (OpenCvSharp.CPlusPlus.Scalar)dScaleMin) / (dScaleMax - dScaleMin) * (nColors - 1) + (OpenCvSharp.CPlusPlus.Scalar)(256 - nColors));
-            cvDisplayMat.ConvertTo(cvDisplayMat, OpenCvSharp.CPlusPlus.MatType.CV_8UC1);
+            cvDisplayMat = (OpenCvSharp.Mat)((cvMat - (OpenCvSharp.Scalar)dScaleMin) / (dScaleMax - dScaleMin) * (nColors - 1) + (OpenCvSharp.Scalar)(256 - nColors));
+            cvDisplayMat.ConvertTo(cvDisplayMat, OpenCvSharp.MatType.CV_8UC1);
 
             // Masked pixels become index 0, which is black in both palettes.
             if (cvNoiseMask != null) cvDisplayMat = cvDisplayMat.Mul(cvNoiseMask);
@@ -637,33 +636,33 @@ namespace ImageTools
                 double dRadx = cvDisplayMat.Rows / (dMax - dMin) / 2.0;
                 double dRady = cvDisplayMat.Cols / (dMax - dMin) / 2.0;
                 
-                cvDisplayMat.Ellipse(Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.5, 0.0), new OpenCvSharp.CPlusPlus.Size(dRadx, dRady), -90, -90, 90, 1);
+                cvDisplayMat.Ellipse(Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.5, 0.0), new OpenCvSharp.Size(dRadx, dRady), -90, -90, 90, Scalar.All(1));
 
-                OpenCvSharp.CPlusPlus.Point p1 = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 1.1, 0.0);
-                cvDisplayMat.Line(Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, 0.0), p1, 1);
-                cvDisplayMat.Line(p1.X - 10, p1.Y - 5, p1.X, p1.Y, 1);
-                cvDisplayMat.Line(p1.X - 10, p1.Y + 5, p1.X, p1.Y, 1);
+                OpenCvSharp.Point p1 = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 1.1, 0.0);
+                cvDisplayMat.Line(Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, 0.0), p1, Scalar.All(1));
+                cvDisplayMat.Line(p1.X - 10, p1.Y - 5, p1.X, p1.Y, Scalar.All(1));
+                cvDisplayMat.Line(p1.X - 10, p1.Y + 5, p1.X, p1.Y, Scalar.All(1));
                 int baseline =0;
                 for (double v = 0.1; v < 1.0; v += 0.1)
                 {
-                    OpenCvSharp.CPlusPlus.Point p = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, v, 0.0);
-                    cvDisplayMat.Line(p.X, p.Y - 5, p.X, p.Y + 5, 1);
+                    OpenCvSharp.Point p = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, v, 0.0);
+                    cvDisplayMat.Line(p.X, p.Y - 5, p.X, p.Y + 5, Scalar.All(1));
                     
-                    OpenCvSharp.CPlusPlus.Size sz = OpenCvSharp.CPlusPlus.Cv2.GetTextSize(v.ToString(), OpenCvSharp.FontFace.HersheySimplex, .8, 1, out baseline);
-                    cvDisplayMat.PutText(v.ToString(), new OpenCvSharp.CPlusPlus.Point(p.X - sz.Width/2, p.Y + 10 + sz.Height), OpenCvSharp.FontFace.HersheySimplex, .8, 1);
+                    OpenCvSharp.Size sz = OpenCvSharp.Cv2.GetTextSize(v.ToString(), OpenCvSharp.HersheyFonts.HersheySimplex, .8, 1, out baseline);
+                    cvDisplayMat.PutText(v.ToString(), new OpenCvSharp.Point(p.X - sz.Width/2, p.Y + 10 + sz.Height), OpenCvSharp.HersheyFonts.HersheySimplex, .8, Scalar.All(1));
                 }
 
-                OpenCvSharp.CPlusPlus.Point p2 = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, 0.6);
-                cvDisplayMat.Line(Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, 0.0), p2, 1);
-                cvDisplayMat.Line(p2.X - 5, p2.Y + 10, p2.X, p2.Y, 1);
-                cvDisplayMat.Line(p2.X + 5, p2.Y + 10, p2.X, p2.Y, 1);
+                OpenCvSharp.Point p2 = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, 0.6);
+                cvDisplayMat.Line(Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, 0.0), p2, Scalar.All(1));
+                cvDisplayMat.Line(p2.X - 5, p2.Y + 10, p2.X, p2.Y, Scalar.All(1));
+                cvDisplayMat.Line(p2.X + 5, p2.Y + 10, p2.X, p2.Y, Scalar.All(1));
             
                 for (double v = 0.1; v < 0.6; v += 0.1)
                 {
-                    OpenCvSharp.CPlusPlus.Point p = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, v);
-                    cvDisplayMat.Line(p.X - 5, p.Y, p.X + 5, p.Y, 1);
-                    OpenCvSharp.CPlusPlus.Size sz = OpenCvSharp.CPlusPlus.Cv2.GetTextSize(v.ToString(), OpenCvSharp.FontFace.HersheySimplex, .8, 1, out baseline);
-                    cvDisplayMat.PutText(v.ToString(), new OpenCvSharp.CPlusPlus.Point(p.X - sz.Width - 10, p.Y + sz.Height/2), OpenCvSharp.FontFace.HersheySimplex, .8, 1);
+                    OpenCvSharp.Point p = Real2Mat(cvDisplayMat, dMin, dMax, dMin, dMax, 0.0, v);
+                    cvDisplayMat.Line(p.X - 5, p.Y, p.X + 5, p.Y, Scalar.All(1));
+                    OpenCvSharp.Size sz = OpenCvSharp.Cv2.GetTextSize(v.ToString(), OpenCvSharp.HersheyFonts.HersheySimplex, .8, 1, out baseline);
+                    cvDisplayMat.PutText(v.ToString(), new OpenCvSharp.Point(p.X - sz.Width - 10, p.Y + sz.Height/2), OpenCvSharp.HersheyFonts.HersheySimplex, .8, Scalar.All(1));
                 }
             }
             else
@@ -720,16 +719,16 @@ namespace ImageTools
         /// flipped, so bin 0 always belongs to dMin. The upper bound is exclusive, so pixels equal
         /// to the larger limit are not counted.
         /// </summary>
-        private OpenCvSharp.CPlusPlus.Mat CalcHistogram(int nSize, double dMin, double dMax, bool bUseMask)
+        private OpenCvSharp.Mat CalcHistogram(int nSize, double dMin, double dMax, bool bUseMask)
         {
             float fMin = (float)dMin;
             float fMax = (float)dMax;
 
             if (Double.IsNaN(dScaleMin) || Double.IsNaN(dScaleMax) || fMin.Equals(fMax) || nSize<1) return null;
 
-            OpenCvSharp.CPlusPlus.Mat cvConvertedImage = new OpenCvSharp.CPlusPlus.Mat();
-            OpenCvSharp.CPlusPlus.Mat cvDisplayMat = new OpenCvSharp.CPlusPlus.Mat();
-            OpenCvSharp.CPlusPlus.Mat cvHist = new OpenCvSharp.CPlusPlus.Mat();
+            OpenCvSharp.Mat cvConvertedImage = new OpenCvSharp.Mat();
+            OpenCvSharp.Mat cvDisplayMat = new OpenCvSharp.Mat();
+            OpenCvSharp.Mat cvHist = new OpenCvSharp.Mat();
 
             bool  bInverted = (dMin > dMax);
 
@@ -747,7 +746,7 @@ namespace ImageTools
             // CalcHist takes 8-bit, 16-bit or 32-bit float input, so 64-bit data has to be
             // converted first.
             cvConvertedImage.ConvertTo(cvConvertedImage, MatType.CV_32FC1);
-            OpenCvSharp.CPlusPlus.Cv2.CalcHist(new[] { cvConvertedImage }, new[] { 0 }, cpInputMask, cvHist, 1,
+            OpenCvSharp.Cv2.CalcHist(new[] { cvConvertedImage }, new[] { 0 }, cpInputMask, cvHist, 1,
                 new[] { nSize }, fRange, true, false);
 
             if (bInverted) cvHist = cvHist.Flip(FlipMode.X);
@@ -762,7 +761,7 @@ namespace ImageTools
         public void DrawHistogram(Canvas canvas, System.Windows.Media.Brush brush)
         {
             if (canvas == null) return;
-            OpenCvSharp.CPlusPlus.Mat cvHist = CalcHistogram((int)canvas.ActualWidth, dScaleMin, dScaleMax, true);
+            OpenCvSharp.Mat cvHist = CalcHistogram((int)canvas.ActualWidth, dScaleMin, dScaleMax, true);
             if (cvHist == null)
             {
                 canvas.Children.Clear();
@@ -804,19 +803,19 @@ namespace ImageTools
             ushort nBytesPerSample = 0; // Bytes per sample
             byte[] pRawData;
 
-            OpenCvSharp.CPlusPlus.Mat cvConvertedImage = new OpenCvSharp.CPlusPlus.Mat();
+            OpenCvSharp.Mat cvConvertedImage = new OpenCvSharp.Mat();
             // Determine the result image type based on format
             switch ((int)cvMat.Type())
             {
-                case OpenCvSharp.CPlusPlus.MatType.CV_64F:
-                    cvMat.ConvertTo(cvConvertedImage, OpenCvSharp.CPlusPlus.MatType.CV_32FC1);
+                case OpenCvSharp.MatType.CV_64F:
+                    cvMat.ConvertTo(cvConvertedImage, OpenCvSharp.MatType.CV_32FC1);
                     nBytesPerSample = sizeof(float);
                     break;
-                case OpenCvSharp.CPlusPlus.MatType.CV_32F:
+                case OpenCvSharp.MatType.CV_32F:
                     cvConvertedImage = cvMat;
                     nBytesPerSample = sizeof(float);
                     break;
-                case OpenCvSharp.CPlusPlus.MatType.CV_16U:
+                case OpenCvSharp.MatType.CV_16U:
                     cvConvertedImage = cvMat;
                     nBytesPerSample = sizeof(ushort);
                     break;
@@ -824,7 +823,7 @@ namespace ImageTools
 
             if (cvNoiseMask != null)
             {
-                OpenCvSharp.CPlusPlus.Mat cvNoise = new OpenCvSharp.CPlusPlus.Mat();
+                OpenCvSharp.Mat cvNoise = new OpenCvSharp.Mat();
                 // Mul needs matching types, so the mask is converted to the image's type.
                 cvNoiseMask.ConvertTo(cvNoise, cvConvertedImage.Type());
                 cvConvertedImage = cvConvertedImage.Mul(cvNoise);
@@ -870,7 +869,7 @@ namespace ImageTools
                 Tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.PLANARCONFIG,      BitMiracle.LibTiff.Classic.PlanarConfig.CONTIG);
                 Tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.SOFTWARE,          "Look@FLIM v1.0");
                 // Without SAMPLEFORMAT, readers treat samples as unsigned integers.
-                if (cvConvertedImage.Type() == OpenCvSharp.CPlusPlus.MatType.CV_32FC1)
+                if (cvConvertedImage.Type() == OpenCvSharp.MatType.CV_32FC1)
                 {
                     Tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.SAMPLEFORMAT, BitMiracle.LibTiff.Classic.SampleFormat.IEEEFP);
                 }
@@ -902,9 +901,9 @@ namespace ImageTools
         /// marks matches with 255, hence the division. The mask is returned, not stored in
         /// cvNoiseMask.
         /// </summary>
-        public OpenCvSharp.CPlusPlus.Mat CreateNoiseMask(double dNoiseLevelLower, double dNoiseLevelUpper)
+        public OpenCvSharp.Mat CreateNoiseMask(double dNoiseLevelLower, double dNoiseLevelUpper)
         {
-            OpenCvSharp.CPlusPlus.Mat Result = new OpenCvSharp.CPlusPlus.Mat();
+            OpenCvSharp.Mat Result = new OpenCvSharp.Mat();
             Result = cvMat.InRange(dNoiseLevelLower, dNoiseLevelUpper) / 255;
             return Result;
         }
@@ -913,7 +912,7 @@ namespace ImageTools
         /// Works in place. Right turns 90 degrees clockwise and Left counter-clockwise, both by a
         /// transpose and a flip, and both swap width and height. Down flips both axes.
         /// </summary>
-        private void Rotate(OpenCvSharp.CPlusPlus.Mat mat, ImageOrientation orientation)
+        private void Rotate(OpenCvSharp.Mat mat, ImageOrientation orientation)
         {
             switch (orientation)
             {
@@ -921,15 +920,15 @@ namespace ImageTools
                     break;
 
                 case ImageOrientation.Right:
-                    OpenCvSharp.CPlusPlus.Cv2.Flip(mat.T(), mat, FlipMode.Y);
+                    OpenCvSharp.Cv2.Flip(mat.T(), mat, FlipMode.Y);
                     break;
 
                 case ImageOrientation.Down:
-                    OpenCvSharp.CPlusPlus.Cv2.Flip(mat, mat, FlipMode.XY);
+                    OpenCvSharp.Cv2.Flip(mat, mat, FlipMode.XY);
                     break;
 
                 case ImageOrientation.Left:
-                    OpenCvSharp.CPlusPlus.Cv2.Flip(mat.T(), mat, FlipMode.X);
+                    OpenCvSharp.Cv2.Flip(mat.T(), mat, FlipMode.X);
                     break;
             }
         }

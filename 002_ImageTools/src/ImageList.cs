@@ -6,7 +6,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Globalization;
 using OpenCvSharp;
-using OpenCvSharp.CPlusPlus;
 using BitMiracle.LibTiff.Classic;
 using System.Runtime.InteropServices;
 
@@ -290,7 +289,7 @@ namespace ImageTools
                     {
                         // Subtracts the reference phase and its expected phase offset, then wraps
                         // each pixel back into [-pi, pi].
-                        imgPhaseImage.cvMat = imgPhaseImage.cvMat - (refItem.cvMat + dNormal);
+                        imgPhaseImage.cvMat = imgPhaseImage.cvMat - (refItem.cvMat + (Scalar)dNormal);
                         Parallel.For(0, imgPhaseImage.cvMat.Height, y =>
                         {
                             for (int x = 0; x < imgPhaseImage.cvMat.Width; x++)
@@ -326,7 +325,7 @@ namespace ImageTools
             //
             Mat cvPhaseLifetime = 1.0 / imgModImage.cvMat;
             cvPhaseLifetime = cvPhaseLifetime.Mul(cvPhaseLifetime, 1.0);
-            cvPhaseLifetime = cvPhaseLifetime - 1.0;
+            cvPhaseLifetime = cvPhaseLifetime - (Scalar)1.0;
             cvPhaseLifetime = cvPhaseLifetime.Sqrt();
             cvPhaseLifetime = cvPhaseLifetime / dOmega;
 
@@ -724,7 +723,7 @@ namespace ImageTools
             Mat phaseImage = new Mat(cvReferenceSize.Height, cvReferenceSize.Width, MatType.CV_64FC1);
             Cv2.Phase(cvSumCos, cvSumSin, phaseImage, false);
             // Cv2.Phase returns 0..2pi; shifting by 2pi maps it into -2pi..0.
-            phaseImage -= 2 * Math.PI;
+            phaseImage -= (Scalar)(2 * Math.PI);
 
             // Modulation = 2*|first harmonic| / sum; e.g. with 4 phases, values 150, 100, 50, 100
             // give sum 400, magnitude 100, modulation 0.5.

@@ -1272,7 +1272,7 @@ namespace Look_FLIM
                 {
                     SelectIntensityImage(liveImageList);
                 }
-                else if (currentDisplayControl.ImageType != ImageType.Unknown && currentDisplayControl.ImageName != null)
+                else if (currentDisplayControl.ImageType != ImageType.None && currentDisplayControl.ImageName != null)
                 {
                     SelectImage(currentDisplayControl.ImageListType, currentDisplayControl.ImageType, currentDisplayControl.ImageName);
                 }
@@ -2154,8 +2154,8 @@ namespace Look_FLIM
         }
         private void UpdateDataNoiseMask()
         {
-            OpenCvSharp.CPlusPlus.Mat referenceNoise = null;
-            OpenCvSharp.CPlusPlus.Mat dataNoise = null;
+            OpenCvSharp.Mat referenceNoise = null;
+            OpenCvSharp.Mat dataNoise = null;
             if (referenceImageList != null)
             {
                 referenceNoise = referenceImageList.CreateNoiseMask(dNoiseLevelLower, dNoiseLevelUpper);
@@ -2166,7 +2166,7 @@ namespace Look_FLIM
                 {
                     // Mul multiplies element by element with scale 1.0, so a pixel is zero in the
                     // combined mask wherever either mask is zero.
-                    dataNoise = (OpenCvSharp.CPlusPlus.Mat)referenceNoise.Mul(measurementImageList.CreateNoiseMask(dNoiseLevelLower, dNoiseLevelUpper), 1.0);
+                    dataNoise = (OpenCvSharp.Mat)referenceNoise.Mul(measurementImageList.CreateNoiseMask(dNoiseLevelLower, dNoiseLevelUpper), 1.0);
                 }
                 else
                 {
@@ -2180,8 +2180,8 @@ namespace Look_FLIM
         }
         private void UpdateLiveNoiseMask()
         {
-            OpenCvSharp.CPlusPlus.Mat referenceNoise = null;
-            OpenCvSharp.CPlusPlus.Mat liveNoise = null;
+            OpenCvSharp.Mat referenceNoise = null;
+            OpenCvSharp.Mat liveNoise = null;
             if (referenceImageList != null)
             {
                 // The live mask reuses the reference list's current NoiseMask rather than creating
@@ -2192,7 +2192,7 @@ namespace Look_FLIM
             {
                 if (referenceNoise != null)
                 {
-                    liveNoise = (OpenCvSharp.CPlusPlus.Mat)referenceNoise.Mul(liveImageList.CreateNoiseMask(dNoiseLevelLower, dNoiseLevelUpper), 1.0);
+                    liveNoise = (OpenCvSharp.Mat)referenceNoise.Mul(liveImageList.CreateNoiseMask(dNoiseLevelLower, dNoiseLevelUpper), 1.0);
                 }
                 else
                 {
