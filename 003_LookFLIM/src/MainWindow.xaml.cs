@@ -1168,8 +1168,6 @@ namespace Look_FLIM
         {
             InitializeComponent();
 
-            DataContext = this;
-
             // The camera is created before the licence manager, which takes it as an argument.
             camera = new Camera.CameraControl();
             camera.PropertyChanged += new PropertyChangedEventHandler(HealthStatusChanged);
@@ -1193,6 +1191,10 @@ namespace Look_FLIM
             // empty name clears the lists and never dereferences them.
             MeasurementFile = "";
             ReferenceFile = "";
+
+            // The bindings read the camera, the licence and the values above, so the window
+            // becomes their data context only once those exist.
+            DataContext = this;
 
             timer = new System.Timers.Timer(1000);
             timer.AutoReset = true;
