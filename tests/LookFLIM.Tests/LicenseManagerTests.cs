@@ -58,6 +58,13 @@ namespace LookFLIM.Tests
             Assert.False(manager.LoadLicenseString("not a licence"));
             Assert.Equal("1111-2222-3333-4444", manager.LicenseList[0].serial);
 
+            string sSmuggled = manager.CreateLicense("Example Lab", Feature(LicenseIDType.PC, "1111-2222-3333-4444", DateTime.Now.AddDays(10)), sPrivateKey)
+                .Replace("</Signature>", "<Object><Feature software=\"Look@FLIM\" version=\"1\" type=\"ImageReferenceProcessing\" id=\"PC\" serial=\""
+                    + MachineFingerPrint.Value() + "\" expires=\"2099-01-01T00:00:00\"/></Object></Signature>");
+            LicenseManager smuggled = new LicenseManager(sPublicKey, new CameraControl(), DateTime.MinValue);
+            smuggled.LoadLicenseString(sSmuggled);
+            Assert.False(smuggled.HasLicense(LicenseType.ImageReferenceProcessing));
+
             LicenseManager product = new LicenseManager(Resource("PublicKey"), new CameraControl(), DateTime.MinValue);
             string sRequest = product.CreateLicense("", Feature(LicenseIDType.PC, MachineFingerPrint.Value(), DateTime.Now.AddDays(10)), Resource("PrivateKeyClient"));
             Assert.False(product.LoadLicenseString(sRequest));

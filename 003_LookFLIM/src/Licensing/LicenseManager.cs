@@ -84,7 +84,7 @@ namespace Licensing
                 if (root.Name != "License")
                     return false;
                 List<LicenseFeature> features = new List<LicenseFeature>();
-                foreach (XmlElement feature in root.GetElementsByTagName("Feature"))
+                foreach (XmlElement feature in root.SelectNodes("Feature"))
                 {
                     features.Add(new LicenseFeature(
                         feature.GetAttribute("software"),
