@@ -1725,7 +1725,7 @@ namespace Look_FLIM
                         calcNode.Items.Add(CreateItemFromImage(imageList[offset]));
                         // Only calculated images of a file list can be exported, while averaged
                         // and raw images appear only in the view tree.
-                        saveItem.AddChild(new SaveTreeViewModel(imageList[offset].Name, imageList[offset]));
+                        saveItem.AddChild(new SaveTreeViewModel(imageList[offset].Name, imageList[offset]) { IsChecked = imageList[offset].SavedByDefault });
                         break;
                 }
             }
@@ -1768,7 +1768,7 @@ namespace Look_FLIM
                 if((imageList[offset].ImageType == ImageType.Calculated) || (imageList[offset].ImageType == ImageType.PhasorPlot))
                 {
                     rootNode.Items.Add(CreateItemFromImage(imageList[offset]));
-                    saveItem.AddChild(new SaveTreeViewModel(imageList[offset].Name, imageList[offset]));
+                    saveItem.AddChild(new SaveTreeViewModel(imageList[offset].Name, imageList[offset]) { IsChecked = imageList[offset].SavedByDefault });
                 }
             }
             if (viewRootNode == null)

@@ -43,6 +43,7 @@ namespace Look_FLIM
         {
             this.Children.Add(child);
             child._parent = this;
+            VerifyCheckState();
         }
 
         private void Initialize()

@@ -25,6 +25,11 @@ namespace LookFLIM.Tests
             leaves[0].IsChecked = false;
             Assert.False(branch.IsChecked);
             Assert.False(root.IsChecked);
+
+            SaveTreeViewModel mixed = new SaveTreeViewModel("reference.tif", "");
+            mixed.AddChild(new SaveTreeViewModel("Intensity", new object()) { IsChecked = true });
+            mixed.AddChild(new SaveTreeViewModel("Modulation", new object()) { IsChecked = false });
+            Assert.Null(mixed.IsChecked);
         }
     }
 }
