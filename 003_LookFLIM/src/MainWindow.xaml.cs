@@ -423,7 +423,7 @@ namespace Look_FLIM
                 else
                 {
                     string sAge;
-                    DateTime dtNow = DateTime.Now;
+                    DateTime dtNow = DateTime.UtcNow;
                     TimeSpan tsReferenceAge;
                     if (referenceImageList.FileTime == null)
                         return "age unknown";
@@ -1544,10 +1544,11 @@ namespace Look_FLIM
         {
             UpdateLiveResults();
             UpdateLiveNoiseMaskOnly();
+            ImageDisplayControl shownControl = currentDisplayControl;
             PopulateTreeView();
-            if (currentDisplayControl != null)
+            if (shownControl != null)
             {
-                SelectImage(currentDisplayControl.ImageListType, currentDisplayControl.ImageType, currentDisplayControl.ImageName);
+                SelectImage(shownControl.ImageListType, shownControl.ImageType, shownControl.ImageName);
             }
         }
         /// <summary>
@@ -1560,10 +1561,11 @@ namespace Look_FLIM
             UpdateDataResults();
             UpdateLiveResults();
             UpdateNoiseMask();
+            ImageDisplayControl shownControl = currentDisplayControl;
             PopulateTreeView();
-            if (currentDisplayControl != null)
+            if (shownControl != null)
             {
-                SelectImage(currentDisplayControl.ImageListType, currentDisplayControl.ImageType, currentDisplayControl.ImageName);
+                SelectImage(shownControl.ImageListType, shownControl.ImageType, shownControl.ImageName);
             }
             StatusMessage = "Ready.";
         }
