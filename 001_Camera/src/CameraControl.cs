@@ -365,7 +365,7 @@ namespace Camera
                 val[6] = val16[1];
                 val[7] = val16[2];
                 val[8] = val16[3];
-                val[9] = (uint)this.AsymCorrection;
+                val[9] = this.AsymCorrection ?? 0;
                 return val;
             }
             // Needs at least ten elements. Slots 0 and 1 are ignored. The cached phase fields are
@@ -512,19 +512,28 @@ namespace Camera
             sName = "";
             sbVersionInfo = null;
 
+            // Every interface type is scanned in turn, starting with the first.
+            Array interfaces = Enum.GetValues(typeof(Interface_Types));
+            int nInterface = 0;
             open.wSize = (ushort)Marshal.SizeOf(open);
-            open.wInterfaceType = (ushort)Interface_Types.INTERFACE_COAXPRESS;
+            open.wInterfaceType = (ushort)(Interface_Types)interfaces.GetValue(nInterface);
             open.wCameraNumber = 0;
 
-            // A camera of another type is closed and the loop opens again. The loop ends once a
-            // name is built or any SDK call returns non-zero.
+            // A camera of another type is closed and the loop opens again. An interface that
+            // opens no camera hands the scan on to the next one. The loop ends once a name is
+            // built, the last interface opens no camera, or any other SDK call returns non-zero.
             while ((nResult == 0) && (sName == ""))
             {
                 Close();
 
                 // open camera 
                 nResult = PCO_OpenCameraEx(ref m_hCamera, ref open);
-                if (nResult == 0)
+                if ((nResult != 0) && (++nInterface < interfaces.Length))
+                {
+                    open.wInterfaceType = (ushort)(Interface_Types)interfaces.GetValue(nInterface);
+                    nResult = 0;
+                }
+                else if (nResult == 0)
                 {
                     nResult = PCO_GetCameraType(m_hCamera, ref pcoCamera.strCamType);
                     if ((nResult == 0) && (pcoCamera.strCamType.wCamType == (ushort)CamType.CAMERATYPE_PCO_FLIM))
@@ -579,6 +588,9 @@ namespace Camera
                                     break;
                                 case (ushort)Interface_Types.INTERFACE_USB3:
                                     sCameraInterface = "USB 3.0";
+                                    break;
+                                case (ushort)Interface_Types.INTERFACE_COAXPRESS:
+                                    sCameraInterface = "CoaXPress";
                                     break;
                                 default:
                                     sCameraInterface = "unknown";

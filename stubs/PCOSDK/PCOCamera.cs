@@ -1,6 +1,7 @@
-// Stand-in for the camera SDK (namespace PCOSDK): one simulated FLIM camera on USB 3.0. It keeps
-// what is set, fills queued buffers with generated 14-bit frames while recording and signals
-// their events. Every call with a handle that is not open returns PCO_ERROR_INVALIDHANDLE.
+// Stand-in for the camera SDK (namespace PCOSDK): one simulated FLIM camera on USB 3.0, the only
+// interface on which it opens. It keeps what is set, fills queued buffers with generated 14-bit
+// frames while recording and signals their events. Every call with a handle that is not open
+// returns PCO_ERROR_INVALIDHANDLE.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -38,6 +39,7 @@ namespace PCOSDK
                 case PCO_ERROR.PCO_ERROR_INVALIDBUFFER: return "The buffer number is not allocated.";
                 case PCO_ERROR.PCO_ERROR_NOTRECORDING: return "The camera is not recording.";
                 case PCO_ERROR.PCO_ERROR_BUFFERSIZE: return "The buffer is too small for the image.";
+                case PCO_ERROR.PCO_ERROR_NOCAMERA: return "No camera found on this interface.";
                 case PCO_ERROR.PCO_ERROR_FIRSTTIMEEVENTNOTIFICATION: return "First-time event notification.";
                 default: return string.Format("Unknown error 0x{0:X8}.", nErrorCode);
             }
@@ -114,6 +116,8 @@ namespace PCOSDK
 
         public static int PCO_OpenCameraEx(ref IntPtr hCamera, ref PCO_OpenStruct open)
         {
+            if (open.wInterfaceType != (ushort)Interface_Types.INTERFACE_USB3)
+                return (int)PCO_ERROR.PCO_ERROR_NOCAMERA;
             lock (Sync)
             {
                 hCamera = new IntPtr(nextHandle++);

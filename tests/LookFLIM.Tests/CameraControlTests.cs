@@ -99,6 +99,7 @@ namespace LookFLIM.Tests
             Assert.NotEqual(0, camera.LastErrorCode);
             Assert.Contains("LastErrorCode", changed);
             Assert.Null(camera.PhaseNumber);
+            Assert.Equal(new uint[10], camera.FlimImageInfo);
         }
 
         private static string PhaseInfo(CameraControl camera, ushort index)
