@@ -775,7 +775,7 @@ namespace ImageTools
 
             canvas.Children.Clear();
 
-            for (int i = 0; i < canvas.ActualWidth; i++)
+            for (int i = 0; i < (int)canvas.ActualWidth; i++)
             {
                 System.Windows.Shapes.Rectangle line = new System.Windows.Shapes.Rectangle();
                 line.Stroke = brush;

@@ -11,7 +11,7 @@ namespace ImageTools
         /// A single SOFTWARE value marks the file as native only when it matches exactly; any other
         /// value leaves it Unknown without checking further tags. Without SOFTWARE, CamWareTag
         /// decides when present. Only when that tag is absent does a depth of 16 bits per sample
-        /// count.
+        /// count, as a file without correction.
         /// </summary>
         public static bool ValidateFile(string sFileName, out int nPages, out FlimFileType fType)
         {
@@ -23,6 +23,9 @@ namespace ImageTools
             // Open and check for .tiff type
             using (Tiff image = Tiff.Open(sFileName, "r"))
             {
+                // A missing file or one that is no TIFF opens as null.
+                if (image == null)
+                    return false;
                 nPages = image.NumberOfDirectories();
                 FieldValue[] value = image.GetField(TiffTag.SOFTWARE);
                 if (value != null && value.Length == 1)
@@ -55,7 +58,7 @@ namespace ImageTools
                             {
                                 if (value[0].ToInt() == 16)
                                 {
-                                    fType = FlimFileType.CamWareWithCorrection;
+                                    fType = FlimFileType.CamWareWithoutCorrection;
                                 }
                             }
                         }

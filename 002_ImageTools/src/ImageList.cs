@@ -509,73 +509,78 @@ namespace ImageTools
         private void LoadFromNativeFile(string sFileName)
         {
             // The extender is installed only for the duration of the read, and the previous one is
-            // restored afterwards.
+            // restored afterwards, also when the read throws.
             m_FlimTagExtender = Tiff.SetTagExtender(FlimTagExtender);
-
-            using (Tiff tif = Tiff.Open(sFileName, "r"))
+            try
             {
-                int iWidth;
-                int iHeight;
-                int iBitsperpixel;
-                int iSamplesPerPixel;
-                int iPhaseImageCount = tif.NumberOfDirectories();
-                string sImageName;
-
-                for (short i = 0; i < iPhaseImageCount; i++)
+                using (Tiff tif = Tiff.Open(sFileName, "r"))
                 {
-                    tif.SetDirectory(i);
+                    int iWidth;
+                    int iHeight;
+                    int iBitsperpixel;
+                    int iSamplesPerPixel;
+                    int iPhaseImageCount = tif.NumberOfDirectories();
+                    string sImageName;
 
-                    // Metadata is read from every page, so the last valid page's values remain;
-                    // the per-page phase angle is taken before the next page overwrites it.
-                    this.FlimImageInfo = new FlimImageInfo(tif.GetField(TIFFTAG_FLIM)[0].ToUIntArray());
-                    this.FlimImageInfo.TimeStampString = tif.GetField(TiffTag.DATETIME)[0].ToString();
-                    DateTime ts;
-                    // The timestamp is tried in TIFF format first, then in German and US formats;
-                    // if all fail, ts stays at DateTime.MinValue.
-                    if (!DateTime.TryParseExact(this.FlimImageInfo.TimeStampString, TIFFTAG_DATETIMEFORMAT, CultureInfo.InvariantCulture, DateTimeStyles.None, out ts))
+                    for (short i = 0; i < iPhaseImageCount; i++)
                     {
-                        if (!DateTime.TryParse(this.FlimImageInfo.TimeStampString, new CultureInfo("de-DE"), DateTimeStyles.None, out ts))
+                        tif.SetDirectory(i);
+
+                        // Metadata is read from every page, so the last valid page's values remain;
+                        // the per-page phase angle is taken before the next page overwrites it.
+                        this.FlimImageInfo = new FlimImageInfo(tif.GetField(TIFFTAG_FLIM)[0].ToUIntArray());
+                        this.FlimImageInfo.TimeStampString = tif.GetField(TiffTag.DATETIME)[0].ToString();
+                        DateTime ts;
+                        // The timestamp is tried in TIFF format first, then in German and US formats;
+                        // if all fail, ts stays at DateTime.MinValue.
+                        if (!DateTime.TryParseExact(this.FlimImageInfo.TimeStampString, TIFFTAG_DATETIMEFORMAT, CultureInfo.InvariantCulture, DateTimeStyles.None, out ts))
                         {
-                            DateTime.TryParse(this.FlimImageInfo.TimeStampString, new CultureInfo("en-US"), DateTimeStyles.None, out ts);
+                            if (!DateTime.TryParse(this.FlimImageInfo.TimeStampString, new CultureInfo("de-DE"), DateTimeStyles.None, out ts))
+                            {
+                                DateTime.TryParse(this.FlimImageInfo.TimeStampString, new CultureInfo("en-US"), DateTimeStyles.None, out ts);
+                            }
                         }
+                        this.FlimImageInfo.TimeStamp = ts;
+                        this.FlimImageInfo.CameraModel = tif.GetField(TiffTag.MODEL)[0].ToString();
+                        sImageName = tif.GetField(TiffTag.PAGENAME)[0].ToString();
+
+                        iWidth = tif.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
+                        iHeight = tif.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
+                        iBitsperpixel = tif.GetField(TiffTag.BITSPERSAMPLE)[0].ToInt();
+                        iSamplesPerPixel = tif.GetField(TiffTag.SAMPLESPERPIXEL)[0].ToInt();
+
+                        if (!((iBitsperpixel == 16) && (iSamplesPerPixel == 1) && (iWidth > 0) && (iHeight > 0)))
+                        {
+                            StringBuilder msg = new StringBuilder();
+                            msg.AppendFormat("Invalid page number {0} found", i);
+                            msg.AppendFormat("in file {0}", sFileName);
+                            continue;
+                        }
+
+                        byte[] imgArray = new byte[checked(iWidth * iHeight * 2)];
+                        int i2;
+                        for (i2 = 0; i2 < iHeight; i2++)
+                        {
+                            tif.ReadScanline(imgArray, i2 * iWidth * 2, i2, 0);
+                        }
+
+                        Image newImage = new Image(iWidth, iHeight, MatType.CV_16UC1);
+                        Marshal.Copy(imgArray, 0, newImage.cvMat.Data, imgArray.Length);
+                        newImage.cvMat = newImage.cvMat / 4.0;	// 16-bit --> 14-bit
+                        newImage.Phi = (float)this.FlimImageInfo.PhaseAngle;
+                        newImage.Name = sImageName;
+                        newImage.ImageType = ImageType.FLIM_raw;
+                        newImage.ScaleMin = 0.0;
+                        newImage.ScaleMax = 16383.0;
+                        newImage.ParentList = this;
+                        Add(newImage);
                     }
-                    this.FlimImageInfo.TimeStamp = ts;
-                    this.FlimImageInfo.CameraModel = tif.GetField(TiffTag.MODEL)[0].ToString();
-                    sImageName = tif.GetField(TiffTag.PAGENAME)[0].ToString();
-
-                    iWidth = tif.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
-                    iHeight = tif.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
-                    iBitsperpixel = tif.GetField(TiffTag.BITSPERSAMPLE)[0].ToInt();
-                    iSamplesPerPixel = tif.GetField(TiffTag.SAMPLESPERPIXEL)[0].ToInt();
-
-                    if (!((iBitsperpixel == 16) && (iSamplesPerPixel == 1) && (iWidth > 0) && (iHeight > 0)))
-                    {
-                        StringBuilder msg = new StringBuilder();
-                        msg.AppendFormat("Invalid page number {0} found", i);
-                        msg.AppendFormat("in file {0}", sFileName);
-                        continue;
-                    }
-
-                    byte[] imgArray = new byte[checked(iWidth * iHeight * 2)];
-                    int i2;
-                    for (i2 = 0; i2 < iHeight; i2++)
-                    {
-                        tif.ReadScanline(imgArray, i2 * iWidth * 2, i2, 0);
-                    }
-
-                    Image newImage = new Image(iWidth, iHeight, MatType.CV_16UC1);
-                    Marshal.Copy(imgArray, 0, newImage.cvMat.Data, imgArray.Length);
-                    newImage.cvMat = newImage.cvMat / 4.0;	// 16-bit --> 14-bit
-                    newImage.Phi = (float)this.FlimImageInfo.PhaseAngle;
-                    newImage.Name = sImageName;
-                    newImage.ImageType = ImageType.FLIM_raw;
-                    newImage.ScaleMin = 0.0;
-                    newImage.ScaleMax = 16383.0;
-                    newImage.ParentList = this;
-                    Add(newImage);
                 }
             }
-            Tiff.SetTagExtender(m_FlimTagExtender);
+            finally
+            {
+                Tiff.SetTagExtender(m_FlimTagExtender);
+            }
             // Throws if the file had no pages, because FlimImageInfo stays null.
             this.dFmod = this.FlimImageInfo.MasterModulationFrequency;
             this.dTauRef = this.FlimImageInfo.TauRef;
@@ -860,10 +865,10 @@ namespace ImageTools
                             tif.SetField(TiffTag.MAXSAMPLEVALUE, 65535);
                             tif.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
                             tif.SetField(TiffTag.SOFTWARE, "Look@FLIM");
-                            tif.SetField(TiffTag.DATETIME, this.FlimImageInfo.TimeStamp.ToString(TIFFTAG_DATETIMEFORMAT));
+                            tif.SetField(TiffTag.DATETIME, this.FlimImageInfo.TimeStamp.ToString(TIFFTAG_DATETIMEFORMAT, CultureInfo.InvariantCulture));
                             tif.SetField(TiffTag.PAGENAME, img.Name);
-                            // PAGENUMBER holds the total page count and this page's 1-based index.
-                            tif.SetField(TiffTag.PAGENUMBER, usImageCount, usDirectoryNumber);
+                            // PAGENUMBER holds this page's 0-based index and the total page count.
+                            tif.SetField(TiffTag.PAGENUMBER, (ushort)(usDirectoryNumber - 1), usImageCount);
                             this.FlimImageInfo.PhaseAngle = img.Phi;
                             tif.SetField(TIFFTAG_FLIM, (object)this.FlimImageInfo.FlimParameters);
 

@@ -1819,7 +1819,7 @@ namespace Look_FLIM
                     MeasurementDir = Path.GetDirectoryName(openFileDialog.FileName);
                     Properties.Settings.Default.DataDir = MeasurementDir;
                     Properties.Settings.Default.Save();
-                    measurementAsymCheckBox.IsChecked = true;
+                    measurementAsymCheckBox.IsChecked = measurementImageList.ContainsCorrection == true;
                 }
                 else
                 {
@@ -1853,7 +1853,7 @@ namespace Look_FLIM
                 ReferenceDir = Path.GetDirectoryName(openFileDialog.FileName);
                 Properties.Settings.Default.DataDir = ReferenceDir;
                 Properties.Settings.Default.Save();
-                referenceAsymCheckBox.IsChecked = true;
+                referenceAsymCheckBox.IsChecked = referenceImageList.ContainsCorrection == true;
             }
         }
         private void RemoveReferenceButton_Click(object sender, RoutedEventArgs e)

@@ -56,13 +56,23 @@ namespace LookFLIM.Tests
         public void FilesWithoutOwnSoftwareTagAreJudgedByTagsAndDepth()
         {
             Assert.True(ImageFile.ValidateFile(WriteTiff("camware.tif", 2, 16, null), out int nPages, out FlimFileType fType));
-            Assert.Equal(FlimFileType.CamWareWithCorrection, fType);
+            Assert.Equal(FlimFileType.CamWareWithoutCorrection, fType);
             Assert.Equal(2, nPages);
 
             Assert.False(ImageFile.ValidateFile(WriteTiff("other.tif", 2, 16, "Other Program 2.0"), out nPages, out fType));
             Assert.Equal(FlimFileType.Unknown, fType);
 
             Assert.False(ImageFile.ValidateFile(WriteTiff("eightbit.tif", 1, 8, null), out nPages, out fType));
+            Assert.Equal(FlimFileType.Unknown, fType);
+        }
+
+        [Fact]
+        public void MissingAndNonTiffFilesAreRejected()
+        {
+            string sText = Path.Combine(sDirectory, "notes.tif");
+            File.WriteAllText(sText, "no image");
+            Assert.False(ImageFile.ValidateFile(sText, out int nPages, out FlimFileType fType));
+            Assert.False(ImageFile.ValidateFile(Path.Combine(sDirectory, "missing.tif"), out nPages, out fType));
             Assert.Equal(FlimFileType.Unknown, fType);
         }
     }
