@@ -107,9 +107,9 @@ namespace Look_FLIM
             // preview.
             camera.PrepareCamera(uiExposureTime, !bPreview);
             camera.StartRecording();
-            ImageList newImageList;
             do
             {
+                ImageList newImageList;
                 flimImageInfo.TimeStamp = DateTime.Now.ToUniversalTime();
 
                 List<Image> imageList = TakeImages(SequenceImageCount, orientation);
@@ -149,7 +149,6 @@ namespace Look_FLIM
             ushort usWidth, usHeight;
             string strPhaseName;
             double dPhaseLinearFactor;
-            Image intensityImage;
             
             List<Image> images = new List<Image>();
             for (ushort ui = 0; ui < usSequenceImageCount; ui++)
@@ -172,7 +171,7 @@ namespace Look_FLIM
                     // sequence.
                     camera.ImageIndexToPhaseInfo(ui, out dPhaseLinearFactor, out strPhaseName);
 
-                    intensityImage = new Image(strPhaseName, MemId, usWidth, usHeight, camera.SampleBitCount, camera.MaxSampleValue, dPhaseLinearFactor, orientation);
+                    Image intensityImage = new Image(strPhaseName, MemId, usWidth, usHeight, camera.SampleBitCount, camera.MaxSampleValue, dPhaseLinearFactor, orientation);
                     images.Add(intensityImage);
 
                     // Only for a single sequence: each frame is shown as it arrives, since that

@@ -75,6 +75,7 @@ namespace Look_FLIM
 
         Timer updateTimer;
         bool bUpdatePaused = false;
+        bool bUpdatePending = false;
 
         #endregion
 
@@ -244,15 +245,24 @@ namespace Look_FLIM
         {
             InitializeComponent();
             this.histogramBrush = histogramBrush;
-            // 40 ms throttle: after a redraw, further Redraw calls are dropped until the timer
-            // elapses, which allows at most about 25 redraws a second. Dropped calls are not
-            // replayed.
+            // 40 ms throttle: after a redraw, further Redraw calls wait until the timer elapses
+            // once, which allows at most about 25 redraws a second. A call that waited is then
+            // replayed on the UI thread.
             updateTimer = new Timer(40);
+            updateTimer.AutoReset = false;
             updateTimer.Elapsed += UpdateTimer_Elapsed;
         }
         private void UpdateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            bUpdatePaused = false;
+            Dispatcher.BeginInvoke(new System.Action(() =>
+            {
+                bUpdatePaused = false;
+                if (bUpdatePending)
+                {
+                    bUpdatePending = false;
+                    Redraw();
+                }
+            }));
         }
         private void Image_MouseEnter(object sender, MouseEventArgs e)
         {
@@ -330,7 +340,10 @@ namespace Look_FLIM
             else
             {
                 if (bUpdatePaused)
+                {
+                    bUpdatePending = true;
                     return;
+                }
                 bUpdatePaused = true;
                 updateTimer.Start();
                 // Orientation is applied when the bitmap is built, not by rotating the control.

@@ -133,15 +133,15 @@ namespace Look_FLIM
                     nr = Math.Round(imageGrid.ActualHeight / size);
                     // Before the first layout pass, ActualWidth and ActualHeight can be zero,
                     // which makes size zero and the division NaN or tiny. Clamping to 1 keeps at
-                    // least one row or column.
-                    if (nr < 1)
+                    // least one row or column; NaN fails every comparison, hence the negation.
+                    if (!(nr >= 1))
                         nr = 1;
                     nc = Math.Ceiling(childrenCount / nr);
                 }
                 else
                 {
                     nc = Math.Round(imageGrid.ActualWidth / size);
-                    if (nc < 1)
+                    if (!(nc >= 1))
                         nc = 1;
                     nr = Math.Ceiling(childrenCount / nc);
                 }

@@ -27,8 +27,8 @@ namespace Look_FLIM
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Opens the link through the shell, with " v" and the shown version appended to the
-            // URI.
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri + " v" + versionTextBlock.Text));
+            // URI, escaped so that the address stays valid.
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri + Uri.EscapeDataString(" v" + versionTextBlock.Text)));
             e.Handled = true;
         }
     }
