@@ -516,7 +516,6 @@ namespace Camera
             Array interfaces = Enum.GetValues(typeof(Interface_Types));
             int nInterface = 0;
             open.wSize = (ushort)Marshal.SizeOf(open);
-            open.wInterfaceType = (ushort)(Interface_Types)interfaces.GetValue(nInterface);
             open.wCameraNumber = 0;
 
             // A camera of another type is closed and the loop opens again. An interface that
@@ -527,10 +526,10 @@ namespace Camera
                 Close();
 
                 // open camera 
+                open.wInterfaceType = (ushort)(Interface_Types)interfaces.GetValue(nInterface);
                 nResult = PCO_OpenCameraEx(ref m_hCamera, ref open);
                 if ((nResult != 0) && (++nInterface < interfaces.Length))
                 {
-                    open.wInterfaceType = (ushort)(Interface_Types)interfaces.GetValue(nInterface);
                     nResult = 0;
                 }
                 else if (nResult == 0)
