@@ -71,7 +71,7 @@ namespace Camera
         {
             get { return uiHealthError; }
         }
-        public static readonly DependencyProperty HealtStatusProperty = DependencyProperty.Register("HealthStatus", typeof(short), typeof(CameraControl));
+        public static readonly DependencyProperty HealthStatusProperty = DependencyProperty.Register("HealthStatus", typeof(short), typeof(CameraControl));
         uint uiHealthStatus = 0;
         public uint HealthStatus
         {
@@ -193,7 +193,7 @@ namespace Camera
                     return;
                 // Inverse of the getter's scaling. Example: 12.345 is sent as 12345, and any
                 // further digits are truncated.
-                uint uiRelativePhase = (uint)((value * 1000)).Value;
+                uint uiRelativePhase = (uint)(value.Value * 1000);
                 CheckResult(PCO_SetFlimRelativePhase(m_hCamera, uiRelativePhase));
             }
         }
@@ -282,13 +282,13 @@ namespace Camera
         {
             get
             {
-                ushort[] uuAimCorrection = new ushort[6];
+                ushort[] usProcessingFlow = new ushort[6];
                 ushort[] uuWeighting = new ushort[4];
                 if (PCO_GetFlimImageProcessingFlow(m_hCamera,
-                    out uuAimCorrection[0], out uuAimCorrection[1], out uuAimCorrection[2], out uuAimCorrection[3], out uuAimCorrection[4], out uuAimCorrection[5],
+                    out usProcessingFlow[0], out usProcessingFlow[1], out usProcessingFlow[2], out usProcessingFlow[3], out usProcessingFlow[4], out usProcessingFlow[5],
                     out uuWeighting[0], out uuWeighting[1], out uuWeighting[2], out uuWeighting[3]) == 0)
                 {
-                    usAsymCorrection = uuAimCorrection[0];
+                    usAsymCorrection = usProcessingFlow[0];
                     return usAsymCorrection;
                 }
                 return null;
@@ -323,7 +323,7 @@ namespace Camera
                     usImageCount = 2;
                 else
                 {
-                    usImageCount = (ushort)Math.Pow(2d, (double)usPhaseNumber);
+                    usImageCount = (ushort)Math.Pow(2d, usPhaseNumber);
                     if (usPhaseSymmetry == 1)
                         usImageCount *= 2;
                 }
@@ -762,10 +762,8 @@ namespace Camera
         }
         public bool GetImage(ushort usIndex, out ushort usWidth, out ushort usHeight, ref byte[] bImageBuffer)
         {
-            int nResult = 0;
-            ushort usHeight2 = (ushort)nResult;
-            usWidth = (ushort)nResult;
-            usHeight = usHeight2;
+            usWidth = 0;
+            usHeight = 0;
 
             // Returns false with width and height 0 when the buffer is not yet marked ready.
             PCO_GetBufferStatus(m_hCamera, m_sBufferNr[usIndex], out uint uiStatus, out uint dw1Reserved);
@@ -788,10 +786,8 @@ namespace Camera
         }
         public bool GetImageBuffer(ushort usIndex, out ushort usWidth, out ushort usHeight, out IntPtr bImageBuffer)
         {
-            int nResult = 0;
-            ushort usHeight2 = (ushort)nResult;
-            usWidth = (ushort)nResult;
-            usHeight = usHeight2;
+            usWidth = 0;
+            usHeight = 0;
             bImageBuffer = IntPtr.Zero;
 
             PCO_GetBufferStatus(m_hCamera, m_sBufferNr[usIndex], out uint uiStatus, out uint dw1Reserved);
@@ -829,7 +825,7 @@ namespace Camera
             if (usPhaseNumber == 0)
                 usPhaseImageCount = 1;
             else
-                usPhaseImageCount = (ushort)Math.Pow(2d, (double)usPhaseNumber);
+                usPhaseImageCount = (ushort)Math.Pow(2d, usPhaseNumber);
 
             if (usPhaseOrder == 0)
             {
