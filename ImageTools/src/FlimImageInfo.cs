@@ -29,7 +29,7 @@ namespace ImageTools
         /// <summary>
         /// Stored in picoseconds: 2.5e-9 is kept as 2500.
         /// </summary>
-        public double TauRef            { get { return (double)(uiFlimParameters[12] * 1e-12); }  set { uiFlimParameters[12] = (uint)(value * 1000000000000); } }
+        public double TauRef            { get { return uiFlimParameters[12] * 1e-12; }  set { uiFlimParameters[12] = (uint)(value * 1000000000000); } }
 
         public DateTime TimeStamp       { get; set; }
         public string TimeStampString   { get; set; }

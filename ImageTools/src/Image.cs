@@ -155,12 +155,12 @@ namespace ImageTools
 
                 if (cvNoiseMask != null)
                 {
-                    dMaskValue      = (double)cvNoiseMask.At<byte>(y, x);
+                    dMaskValue      = cvNoiseMask.At<byte>(y, x);
                 }
 
                 if (cvMat.Type() == MatType.CV_64FC1)       dMatValue = cvMat.At<double>(y, x);
                 else if (cvMat.Type() == MatType.CV_32FC1)  dMatValue = cvMat.At<float>(y, x);
-                else if (cvMat.Type() == MatType.CV_16UC1)  dMatValue = (double)cvMat.At<ushort>(y, x);
+                else if (cvMat.Type() == MatType.CV_16UC1)  dMatValue = cvMat.At<ushort>(y, x);
 
                 return dMatValue * dMaskValue;
             }
@@ -396,7 +396,7 @@ namespace ImageTools
             Name = sName;
             Phi = dPhi;
             dScaleMin = 0;
-            dScaleMax = (double)maxSampleValue;
+            dScaleMax = maxSampleValue;
             ParentList = null;
             Rotate(cvMat, orientation);
         }
@@ -478,7 +478,7 @@ namespace ImageTools
                 OpenCvSharp.Mat mHist = CalcHistogram(nHistogramSize, dMin, dMax, false);
                 if (mHist == null) break;
 
-                double dStep = (dMax - dMin) / (double)nHistogramSize;
+                double dStep = (dMax - dMin) / nHistogramSize;
                 double dMinOld = dMin;
 
                 OpenCvSharp.Mat mIndex = mHist.SortIdx(SortFlags.Descending | SortFlags.EveryColumn);
@@ -502,10 +502,10 @@ namespace ImageTools
 
                     // Bin n covers dMinOld + n*dStep up to one step more; for a range of 0..100 in
                     // 100 bins, bin 7 covers 7..8.
-                    dValue = (double)nIndex * dStep + dMinOld;
+                    dValue = nIndex * dStep + dMinOld;
                     if (dValue < dMin) dMin = dValue;
 
-                    dValue = (double)(nIndex + 1) * dStep + dMinOld;
+                    dValue = (nIndex + 1) * dStep + dMinOld;
                     if (dValue > dMax) dMax = dValue;
                     
                     ++nFrom;
@@ -574,12 +574,12 @@ namespace ImageTools
             double dRes = Math.Pow(10, nResolution - Math.Truncate(dTemp));
 
             long nTemp = (long)(Math.Ceiling(dMax * dRes));
-            if (bInDegree) dScaleMax = (double)nTemp / dRes * Math.PI / 180.0;
-            else dScaleMax = (double)nTemp / dRes;
+            if (bInDegree) dScaleMax = nTemp / dRes * Math.PI / 180.0;
+            else dScaleMax = nTemp / dRes;
 
             nTemp = (long)(Math.Floor(dMin * dRes));
-            if (bInDegree) dScaleMin = (double)nTemp / dRes * Math.PI / 180.0;
-            else dScaleMin = (double)nTemp / dRes;
+            if (bInDegree) dScaleMin = nTemp / dRes * Math.PI / 180.0;
+            else dScaleMin = nTemp / dRes;
             
             bAutoScaled = true;
         }
@@ -590,10 +590,9 @@ namespace ImageTools
         /// </summary>
         private OpenCvSharp.Point Real2Mat(OpenCvSharp.Mat img, double dXmin, double dXmax, double dYmin, double dYmax, double dX, double dY)
         {
-            OpenCvSharp.Point p = new OpenCvSharp.Point(
+            return new OpenCvSharp.Point(
                 (dX - dXmin) * (img.Rows) / (dXmax - dXmin),
                 (img.Cols) - (dY - dYmin) * (img.Cols) / (dYmax - dYmin));
-            return p;
         }
 
         /// <summary>
@@ -903,9 +902,7 @@ namespace ImageTools
         /// </summary>
         public OpenCvSharp.Mat CreateNoiseMask(double dNoiseLevelLower, double dNoiseLevelUpper)
         {
-            OpenCvSharp.Mat Result = new OpenCvSharp.Mat();
-            Result = cvMat.InRange(dNoiseLevelLower, dNoiseLevelUpper) / 255;
-            return Result;
+            return cvMat.InRange(dNoiseLevelLower, dNoiseLevelUpper) / 255;
         }
 
         /// <summary>

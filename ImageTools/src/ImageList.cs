@@ -174,11 +174,11 @@ namespace ImageTools
         /// </summary>
         private static void FlimTagExtender(Tiff tif)
         {
-            TiffFieldInfo[] exif_field_info = new TiffFieldInfo[]
+            TiffFieldInfo[] flimFieldInfo = new TiffFieldInfo[]
 	        {
 		        new TiffFieldInfo(TIFFTAG_FLIM, 13, 13, TiffType.LONG, 65, false, false, "FLIMTag"),
 	        };
-            tif.MergeFieldInfo(exif_field_info, exif_field_info.Length);
+            tif.MergeFieldInfo(flimFieldInfo, flimFieldInfo.Length);
 
             if (m_FlimTagExtender != null)
             {
@@ -323,58 +323,58 @@ namespace ImageTools
             //
             //calculate modulation "lifetime"
             //
-            Mat cvPhaseLifetime = 1.0 / imgModImage.cvMat;
-            cvPhaseLifetime = cvPhaseLifetime.Mul(cvPhaseLifetime, 1.0);
-            cvPhaseLifetime = cvPhaseLifetime - (Scalar)1.0;
-            cvPhaseLifetime = cvPhaseLifetime.Sqrt();
-            cvPhaseLifetime = cvPhaseLifetime / dOmega;
+            Mat cvLifetime = 1.0 / imgModImage.cvMat;
+            cvLifetime = cvLifetime.Mul(cvLifetime, 1.0);
+            cvLifetime = cvLifetime - (Scalar)1.0;
+            cvLifetime = cvLifetime.Sqrt();
+            cvLifetime = cvLifetime / dOmega;
 
-            Image imgPhaseLifetime = new Image();
-            imgPhaseLifetime.ImageType = ImageType.Calculated;
-            imgPhaseLifetime.eDisplayType = DisplayType.Normal;
-            imgPhaseLifetime.eColourScale = ColourScale.Jet;
-            imgPhaseLifetime.cvMat = cvPhaseLifetime;
-            imgPhaseLifetime.Name = "Modulation Lifetime";
-            imgPhaseLifetime.ScaleMin = 0.0;
-            imgPhaseLifetime.ScaleMax = 100.0e-9;
+            Image imgLifetime = new Image();
+            imgLifetime.ImageType = ImageType.Calculated;
+            imgLifetime.eDisplayType = DisplayType.Normal;
+            imgLifetime.eColourScale = ColourScale.Jet;
+            imgLifetime.cvMat = cvLifetime;
+            imgLifetime.Name = "Modulation Lifetime";
+            imgLifetime.ScaleMin = 0.0;
+            imgLifetime.ScaleMax = 100.0e-9;
             if (bAutoScale)
             {
-                imgPhaseLifetime.AutoScale();
+                imgLifetime.AutoScale();
             }
-            imgPhaseLifetime.SavedByDefault = true;
-            imgPhaseLifetime.ParentList = this;
-            this.Add(imgPhaseLifetime);
+            imgLifetime.SavedByDefault = true;
+            imgLifetime.ParentList = this;
+            this.Add(imgLifetime);
 
             //
             // calculate phase "lifetime"
             //
             Size cvSize = imgPhaseImage.cvMat.Size();
-            cvPhaseLifetime = new Mat(cvSize, MatType.CV_64FC1);
+            cvLifetime = new Mat(cvSize, MatType.CV_64FC1);
             Parallel.For(0, cvSize.Height, y =>
             {
                 for (int x = 0; x < cvSize.Width; x++)
                 {
                     // Phase lifetime = -tan(phase)/omega; the minus sign follows the phase
                     // convention used here, where a delayed signal has negative phase.
-                    cvPhaseLifetime.Set(y, x, - Math.Tan(imgPhaseImage.cvMat.At<double>(y, x)) / dOmega);
+                    cvLifetime.Set(y, x, - Math.Tan(imgPhaseImage.cvMat.At<double>(y, x)) / dOmega);
                 }
             });
 
-            imgPhaseLifetime = new Image();
-            imgPhaseLifetime.ImageType = ImageType.Calculated;
-            imgPhaseLifetime.eDisplayType = DisplayType.Normal;
-            imgPhaseLifetime.eColourScale = ColourScale.Jet;
-            imgPhaseLifetime.cvMat = cvPhaseLifetime;
-            imgPhaseLifetime.Name = "Phase Lifetime";
-            imgPhaseLifetime.ScaleMin = 0.0;
-            imgPhaseLifetime.ScaleMax = 100.0e-9;
+            imgLifetime = new Image();
+            imgLifetime.ImageType = ImageType.Calculated;
+            imgLifetime.eDisplayType = DisplayType.Normal;
+            imgLifetime.eColourScale = ColourScale.Jet;
+            imgLifetime.cvMat = cvLifetime;
+            imgLifetime.Name = "Phase Lifetime";
+            imgLifetime.ScaleMin = 0.0;
+            imgLifetime.ScaleMax = 100.0e-9;
             if (bAutoScale)
             {
-                imgPhaseLifetime.AutoScale();
+                imgLifetime.AutoScale();
             }
-            imgPhaseLifetime.SavedByDefault = true;
-            imgPhaseLifetime.ParentList = this;
-            this.Add(imgPhaseLifetime);
+            imgLifetime.SavedByDefault = true;
+            imgLifetime.ParentList = this;
+            this.Add(imgLifetime);
 
             //
             // Calculate Phasor plot
@@ -841,7 +841,6 @@ namespace ImageTools
                     {
                         if (img.ImageType == ImageType.FLIM_raw)
                         {
-                            cvImage = new Mat();
                             // Assumes the raw Mat is still 16-bit, since the byte count uses 2
                             // bytes per pixel.
                             cvImage = img.cvMat * 4.0; // 14-bit --> 16-bit
@@ -892,8 +891,7 @@ namespace ImageTools
         {
             double dDummy;
 
-            Mat cvPlot = CalculatePhasorPlot(modImage.cvMat, phaseImage.cvMat, 1024, -0.2, 1.2, out dDummy, out dDummy);
-            return cvPlot;
+            return CalculatePhasorPlot(modImage.cvMat, phaseImage.cvMat, 1024, -0.2, 1.2, out dDummy, out dDummy);
         }
 
         /// <summary>
@@ -930,10 +928,10 @@ namespace ImageTools
             cvPlot = cvPlot / maxVal;
 
             // Bin width; for 1024 bins over -0.2..1.2 this is about 0.001369.
-            double dUndefined = (dMax - dMin) / (nSize - 1);
-            double dOrigin = dMin - dUndefined;
-            dMaxReal = dUndefined * maxLoc.X + dOrigin;
-            dMaxImag = dUndefined * (nSize - maxLoc.Y) + dOrigin;
+            double dBinWidth = (dMax - dMin) / (nSize - 1);
+            double dOrigin = dMin - dBinWidth;
+            dMaxReal = dBinWidth * maxLoc.X + dOrigin;
+            dMaxImag = dBinWidth * (nSize - maxLoc.Y) + dOrigin;
 
             return cvPlot;
         }
