@@ -95,7 +95,7 @@ namespace Look_FLIM
 
         void LiveViewThread(uint uiExposureTime, ImageOrientation orientation)
         {
-            ushort SequenceImageCount = camera.SequenceImageCount;
+            ushort usSequenceImageCount = camera.SequenceImageCount;
             bool bPreview = bLiveViewRunning;   // Preserve initial bLiveViewRunning since it may change if the thread is stopped with StopLiveView()
             string strListName = bLiveViewRunning ? "Live Preview" : "Live";
 
@@ -112,11 +112,11 @@ namespace Look_FLIM
                 ImageList newImageList;
                 flimImageInfo.TimeStamp = DateTime.Now.ToUniversalTime();
 
-                List<Image> imageList = TakeImages(SequenceImageCount, orientation);
+                List<Image> imageList = TakeImages(usSequenceImageCount, orientation);
 
                 // A short sequence, from a timeout or buffer failure, publishes null rather than
                 // an incomplete list.
-                if (imageList.Count == SequenceImageCount)      // Create a new ImageList with images grabbed and replace the current LiveImageList
+                if (imageList.Count == usSequenceImageCount)      // Create a new ImageList with images grabbed and replace the current LiveImageList
                 {
                     newImageList = new ImageList(strListName, strListName, imageList, flimImageInfo, bPreview);
                     newImageList.ImageListType = ImageListType.LiveList;
@@ -145,10 +145,10 @@ namespace Look_FLIM
         /// </summary>
         List<Image> TakeImages(ushort usSequenceImageCount, ImageOrientation orientation)
         {
-            IntPtr MemId;
+            IntPtr imageBuffer;
             ushort usWidth, usHeight;
             string strPhaseName;
-            double dPhaseLinearFactor;
+            double dPhi;
             
             List<Image> images = new List<Image>();
             for (ushort ui = 0; ui < usSequenceImageCount; ui++)
@@ -158,7 +158,7 @@ namespace Look_FLIM
                 // images 1, 3, 5 use buffer 1.
                 if (camera.WaitForImageTransferred((ushort)(ui % 2)))
                 {
-                    if (!camera.GetImageBuffer((ushort)(ui % 2), out usWidth, out usHeight, out MemId))
+                    if (!camera.GetImageBuffer((ushort)(ui % 2), out usWidth, out usHeight, out imageBuffer))
                     {
                         // The reported image number is 1-based, so a failure at ui = 2 of 8 reads
                         // "image 3 of 8".
@@ -167,11 +167,11 @@ namespace Look_FLIM
                         break;
                     }
 
-                    // Phase name and linear factor depend on the frame's index within the
+                    // Phase name and angle depend on the frame's index within the
                     // sequence.
-                    camera.ImageIndexToPhaseInfo(ui, out dPhaseLinearFactor, out strPhaseName);
+                    camera.ImageIndexToPhaseInfo(ui, out dPhi, out strPhaseName);
 
-                    Image intensityImage = new Image(strPhaseName, MemId, usWidth, usHeight, camera.SampleBitCount, camera.MaxSampleValue, dPhaseLinearFactor, orientation);
+                    Image intensityImage = new Image(strPhaseName, imageBuffer, usWidth, usHeight, camera.SampleBitCount, camera.MaxSampleValue, dPhi, orientation);
                     images.Add(intensityImage);
 
                     // Only for a single sequence: each frame is shown as it arrives, since that

@@ -170,27 +170,27 @@ namespace Look_FLIM
                 // Phasor plots are not rotated, so the raw position is used.
                 if (iImage.ImageType == ImageType.PhasorPlot)
                     return MousePosition;
-                Point? double_pos = null;
+                Point? orientedPos = null;
                 if (MousePosition == null)
                     return null;
                 // The orientation is the rotation needed to bring the image in its displayed orientation back to its stored orientation
                 switch (Orientation)
                 {
                     case ImageOrientation.Up:
-                        double_pos = MousePosition;
+                        orientedPos = MousePosition;
                         break;
                     case ImageOrientation.Right:
-                        double_pos = new Point(MousePosition.Value.Y, image.ActualWidth - MousePosition.Value.X - 1);
+                        orientedPos = new Point(MousePosition.Value.Y, image.ActualWidth - MousePosition.Value.X - 1);
                         break;
                     case ImageOrientation.Down:
                         // For example, on a 100x80 display, (10, 20) maps back to (89, 59).
-                        double_pos = new Point(image.ActualWidth - MousePosition.Value.X - 1, image.ActualHeight - MousePosition.Value.Y - 1);
+                        orientedPos = new Point(image.ActualWidth - MousePosition.Value.X - 1, image.ActualHeight - MousePosition.Value.Y - 1);
                         break;
                     case ImageOrientation.Left:
-                        double_pos = new Point(image.ActualHeight - MousePosition.Value.Y - 1, MousePosition.Value.X);
+                        orientedPos = new Point(image.ActualHeight - MousePosition.Value.Y - 1, MousePosition.Value.X);
                         break;
                 }
-                return double_pos;
+                return orientedPos;
             }
         }
 
@@ -354,13 +354,13 @@ namespace Look_FLIM
         public void DrawHistogram()
         {
             if (iImage != null && HistogramCanvas != null)
-                (iImage as Image).DrawHistogram(HistogramCanvas, histogramBrush);
+                iImage.DrawHistogram(HistogramCanvas, histogramBrush);
         }
 
         public void DrawScale()
         {
             if (iImage != null && ScaleImage != null)
-                (iImage as Image).DrawScale(ScaleImage);
+                iImage.DrawScale(ScaleImage);
         }
         #endregion
     }

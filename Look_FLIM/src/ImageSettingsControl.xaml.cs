@@ -180,14 +180,14 @@ namespace Look_FLIM
         {
             // Moving focus on Return fires TextBox_LostKeyboardFocus, which writes the text to its
             // source.
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 (sender as TextBox).MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
             }
         }
 
         // check text input for floating point numbers and exponents
-        private static bool IsFloat(string text)
+        private static bool HasNonFloatCharacter(string text)
         {
             Regex regex = new Regex("[^\\d.eE-]");
             return regex.IsMatch(text);
@@ -198,7 +198,7 @@ namespace Look_FLIM
         /// </summary>
         private void TextBox_PreviewTextInput_Float(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = IsFloat(e.Text);
+            e.Handled = HasNonFloatCharacter(e.Text);
         }
 
         private void AutoScaleButton_Click(object sender, RoutedEventArgs e)

@@ -222,9 +222,9 @@ namespace Look_FLIM
             private double dMantissa;
             private double dFactor;
 
-            public FactorisedValue(double dInitalValue)
+            public FactorisedValue(double dInitialValue)
             {
-                Value = dInitalValue;
+                Value = dInitialValue;
             }
             public double Value
             {
@@ -1733,16 +1733,16 @@ namespace Look_FLIM
             }
             // Raw images are nested under the averaged image with the same Phi. A raw image with
             // no averaged partner is not shown.
-            for (int offsetTau = 0; offsetTau < imageList.Count; offsetTau++)
+            for (int offsetRaw = 0; offsetRaw < imageList.Count; offsetRaw++)
             {
-                if (imageList[offsetTau].ImageType == ImageType.FLIM_raw)
+                if (imageList[offsetRaw].ImageType == ImageType.FLIM_raw)
                 {
                     for (int offsetPhi = 0; offsetPhi < rawNode.Items.Count; offsetPhi++)
                     {
                         TreeViewItem phiItem = (TreeViewItem)rawNode.Items[offsetPhi];
-                        if (phiItem.Tag != null && ((Image)phiItem.Tag).Phi == imageList[offsetTau].Phi)
+                        if (phiItem.Tag != null && ((Image)phiItem.Tag).Phi == imageList[offsetRaw].Phi)
                         {
-                            phiItem.Items.Add(CreateItemFromImage(imageList[offsetTau]));
+                            phiItem.Items.Add(CreateItemFromImage(imageList[offsetRaw]));
                             break;
                         }
                     }
@@ -1988,8 +1988,7 @@ namespace Look_FLIM
         }
         private ImageSettingsControl CreateSettingsControl(ImageDisplayControl idc)
         {
-            ImageSettingsControl isc = new ImageSettingsControl(idc);
-            return isc;
+            return new ImageSettingsControl(idc);
         }
         private void AddImageToGrid(ImageTools.Image image, ImageOrientation orientation, double dVerticalOffset = 0, double dHorizontalOffset = 0)
         {
@@ -2012,13 +2011,13 @@ namespace Look_FLIM
             }
 
             double dVerticalOffset = 0;
-            double dHorisontalOffset = 0;
+            double dHorizontalOffset = 0;
 
             if (imageGrid.Count > 0)
             {
                 ImageDisplayControl c = imageGrid.FirstChild;
                 dVerticalOffset = c.VerticalOffset;
-                dHorisontalOffset = c.HorizontalOffset;
+                dHorizontalOffset = c.HorizontalOffset;
             }
 
             imageGrid.Clear();
@@ -2034,15 +2033,15 @@ namespace Look_FLIM
                     return;
                 }
                 Image img = null;
-                var viewRoot = imageTreeView.SelectedItem;
-                if (viewRoot != null && ((TreeViewItem)viewRoot).Tag is ImageTools.Image)
+                var selectedItem = imageTreeView.SelectedItem;
+                if (selectedItem != null && ((TreeViewItem)selectedItem).Tag is ImageTools.Image)
                 {
-                    img = ((TreeViewItem)viewRoot).Tag as ImageTools.Image;
+                    img = ((TreeViewItem)selectedItem).Tag as ImageTools.Image;
                 }
                 // In single view, a display control is added even when no image is selected, so
                 // the grid always holds one slot. It becomes currentDisplayControl only once it
                 // has an image.
-                AddImageToGrid(img, ViewOrientation, dVerticalOffset, dHorisontalOffset);
+                AddImageToGrid(img, ViewOrientation, dVerticalOffset, dHorizontalOffset);
             }
             else if (IsMultiview)
             {
@@ -2053,7 +2052,7 @@ namespace Look_FLIM
                 }
                 foreach (ImageTools.Image image in imageList)
                 {
-                    AddImageToGrid(image, ViewOrientation, dVerticalOffset, dHorisontalOffset);
+                    AddImageToGrid(image, ViewOrientation, dVerticalOffset, dHorizontalOffset);
                 }
             }
         }
@@ -2109,7 +2108,7 @@ namespace Look_FLIM
             imageGrid.VerticalOffset = e.VerticalOffset;
             imageGrid.HorizontalOffset = e.HorizontalOffset;
         }
-        public static bool IsPositveDecimal(string text)
+        public static bool HasNonDecimalCharacter(string text)
         {
             // Returns true when the text contains any character other than a digit or '.'. The
             // handler then sets Handled, which rejects the keystroke.
@@ -2118,18 +2117,18 @@ namespace Look_FLIM
         }
         private void TextBox_PreviewTextInput_PositiveDecimal(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = IsPositveDecimal(e.Text);
+            e.Handled = HasNonDecimalCharacter(e.Text);
         }
-        public static bool IsFloat(string text)
+        public static bool HasNonFloatCharacter(string text)
         {
-            // The same as IsPositveDecimal, but 'e', 'E' and '-' are also allowed, so exponent
-            // notation such as 5e-9 can be typed.
+            // The same as HasNonDecimalCharacter, but 'e', 'E' and '-' are also allowed, so
+            // exponent notation such as 5e-9 can be typed.
             Regex regex = new Regex("[^\\d.eE-]");
             return regex.IsMatch(text);
         }
         private void TextBox_PreviewTextInput_Float(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = IsFloat(e.Text);
+            e.Handled = HasNonFloatCharacter(e.Text);
         }
         private void TextBox_KeyDown(object sender, KeyEventArgs e)
         {

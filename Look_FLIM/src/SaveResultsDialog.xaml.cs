@@ -121,7 +121,7 @@ namespace Look_FLIM
         private void SelectFolderButton_Click(object sender, RoutedEventArgs e)
         {
             bool? ok = selectFolderDialog.ShowDialog();
-            if ((ok == true) && (ok != null))
+            if (ok == true)
             {
                 // On cancel the base directory stays unchanged.
                 this.BaseDirectory = selectFolderDialog.SelectedPath;
